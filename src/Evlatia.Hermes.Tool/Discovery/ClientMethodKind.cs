@@ -1,0 +1,3 @@
+namespace Evlatia.Hermes.Tool.Discovery;
+
+internal enum ClientMethodKind { Notification, Request, Stream }
