@@ -57,8 +57,8 @@ internal sealed class AssemblyDiscovery
             var isStream = returnType.FullName?.Contains("IAsyncEnumerable") == true;
 
             HermesMethods.Add(new HermesMethodDescriptor(
-                MethodName: methodName,
-                MethodNameRef: method.Name,
+                WireName: methodName,
+                MethodName: method.Name,
                 HandlerInterfaceName: type.Name,
                 Parameters: method.GetParameters()
                     .Where(p => p.ParameterType.FullName != "System.Threading.CancellationToken")
@@ -105,7 +105,7 @@ internal sealed class AssemblyDiscovery
 
                     ClientMethods.Add(new ClientMethodDescriptor(
                         MethodName: method.Name,
-                        ContractName: contractType.Name,
+                        InterfaceName: contractType.Name,
                         Parameters: method.GetParameters()
                             .Where(p => p.ParameterType.FullName != "System.Threading.CancellationToken")
                             .ToArray(),
