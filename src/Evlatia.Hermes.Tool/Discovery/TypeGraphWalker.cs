@@ -33,9 +33,9 @@ internal sealed class TypeGraphWalker
             }
         }
 
-        // Skip framework types
+        // Skip framework types, ASP.NET Core's own (IActionResult, ActionResult…) among them
         var systemNamespace = type.Namespace ?? "";
-        if (systemNamespace.StartsWith("System")) return;
+        if (systemNamespace.StartsWith("System") || systemNamespace.StartsWith("Microsoft.AspNetCore")) return;
 
         // Enums are terminal — no properties to walk
         if (type.IsEnum)
@@ -47,10 +47,8 @@ internal sealed class TypeGraphWalker
 
         _discoveredTypes.Add(type);
 
-        foreach (var prop in type.GetProperties(BindingFlags.Public | BindingFlags.Instance)
-            .Where(p => p.CanRead && p.CanWrite && p.GetSetMethod(true) is not null))
+        foreach (var prop in GetDtoProperties(type))
         {
-            if (IsJsonIgnored(prop)) continue;
             Walk(prop.PropertyType);
         }
 
@@ -71,6 +69,11 @@ internal sealed class TypeGraphWalker
         if (type.BaseType is { } baseType && baseType.FullName is not ("System.Object" or "System.ValueType"))
             Walk(baseType);
     }
+
+    /// <summary>The properties a DTO carries: public instance, readable and writable, not hidden by [JsonIgnore].</summary>
+    internal static IEnumerable<PropertyInfo> GetDtoProperties(Type type) =>
+        type.GetProperties(BindingFlags.Public | BindingFlags.Instance)
+            .Where(p => p.CanRead && p.CanWrite && p.GetSetMethod(true) is not null && !IsJsonIgnored(p));
 
     private static bool IsJsonIgnored(PropertyInfo prop)
     {

@@ -182,7 +182,7 @@ internal static class HttpClientEmitter
     private static bool IsRouteParam(ParameterInfo param, string route) =>
         route.Contains("{" + param.Name + "}", StringComparison.OrdinalIgnoreCase);
 
-    private static bool IsServiceType(ParameterInfo param) =>
+    internal static bool IsServiceType(ParameterInfo param) =>
         param.ParameterType.FullName?.StartsWith("Microsoft.AspNetCore") == true ||
         param.ParameterType.FullName?.StartsWith("System.Threading.CancellationToken") == true;
 }
