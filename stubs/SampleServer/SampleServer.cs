@@ -75,6 +75,9 @@ namespace Sample
 
         [JsonIgnore(Condition = JsonIgnoreCondition.Never)]
         public string? Memo { get; set; }
+
+        [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
+        public string? Gift { get; set; }
     }
 
     public class Line

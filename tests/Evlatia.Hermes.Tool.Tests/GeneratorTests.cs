@@ -85,6 +85,7 @@ public class GeneratorTests(GeneratedClient client) : IClassFixture<GeneratedCli
         Assert.Contains("public string @event { get; set; }", models);
         Assert.Contains("public DateTime? ShippedAt { get; set; }", models);
         Assert.Contains("public string Memo { get; set; }", models);
+        Assert.Contains("public string Gift { get; set; }", models);
         Assert.DoesNotContain("Secret", models);
         Assert.DoesNotContain("ActionResult", models);
     }

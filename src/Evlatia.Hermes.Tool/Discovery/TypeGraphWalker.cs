@@ -85,7 +85,7 @@ internal sealed class TypeGraphWalker
         foreach (var conditionArg in attr.NamedArguments)
         {
             if (conditionArg.MemberName == "Condition")
-                return Convert.ToInt32(conditionArg.TypedValue.Value) != 0; // 0 = Never → visible, anything else = ignored
+                return Convert.ToInt32(conditionArg.TypedValue.Value) == 1; // 1 = Always → ignored, anything else = visible
         }
 
         // [JsonIgnore] with default constructor (no condition) means always hidden
