@@ -193,7 +193,6 @@ internal static class HubClientEmitter
         foreach (var cm in requestMethods)
         {
             var fullName = cm.InterfaceName + "." + cm.MethodName;
-            GetClientMethodInnerReturnType(cm, resolve);
 
             sb.AppendLine($"            case \"{fullName}\":");
             sb.AppendLine("            {");
@@ -222,7 +221,6 @@ internal static class HubClientEmitter
         foreach (var cm in streamMethods)
         {
             var fullName = cm.InterfaceName + "." + cm.MethodName;
-            GetClientMethodStreamItemType(cm, resolve);
 
             sb.AppendLine($"            case \"{fullName}\":");
             sb.AppendLine("            {");
