@@ -206,13 +206,13 @@ internal static class HubClientEmitter
             sb.AppendLine($"                var result = await On{cm.MethodName}Async({argNames});");
 
             // Send response
-            sb.AppendLine($"                await SendEnvelopeAsync(new HermesEnvelope");
-            sb.AppendLine($"                {{");
-            sb.AppendLine($"                    Type = HermesMessageType.ClientResponse,");
-            sb.AppendLine($"                    Id = requestId,");
+            sb.AppendLine("                await SendEnvelopeAsync(new HermesEnvelope");
+            sb.AppendLine("                {");
+            sb.AppendLine("                    Type = HermesMessageType.ClientResponse,");
+            sb.AppendLine("                    Id = requestId,");
             sb.AppendLine($"                    Method = \"{fullName}\",");
-            sb.AppendLine($"                    Payload = SerializePayload(result),");
-            sb.AppendLine($"                }}, cancellationToken);");
+            sb.AppendLine("                    Payload = SerializePayload(result),");
+            sb.AppendLine("                }, cancellationToken);");
             sb.AppendLine("                break;");
             sb.AppendLine("            }");
         }
