@@ -34,8 +34,8 @@ internal sealed class TypeGraphWalker
         }
 
         // Skip framework types, ASP.NET Core's own (IActionResult, ActionResult…) among them
-        var systemNamespace = type.Namespace ?? "";
-        if (systemNamespace.StartsWith("System") || systemNamespace.StartsWith("Microsoft.AspNetCore")) return;
+        var typeNamespace = type.Namespace ?? "";
+        if (typeNamespace.StartsWith("System") || typeNamespace.StartsWith("Microsoft.AspNetCore")) return;
 
         // Enums are terminal — no properties to walk
         if (type.IsEnum)
