@@ -1,4 +1,5 @@
 using System.Reflection;
+using System.Text.Json.Serialization;
 
 namespace Evlatia.Hermes.Tool.Discovery;
 
@@ -85,7 +86,7 @@ internal sealed class TypeGraphWalker
         foreach (var conditionArg in attr.NamedArguments)
         {
             if (conditionArg.MemberName == "Condition")
-                return Convert.ToInt32(conditionArg.TypedValue.Value) == 1; // 1 = Always → ignored, anything else = visible
+                return Convert.ToInt32(conditionArg.TypedValue.Value) == (int)JsonIgnoreCondition.Always;
         }
 
         // [JsonIgnore] with default constructor (no condition) means always hidden
