@@ -18,11 +18,11 @@ internal sealed class TypeNameResolver
 
     private void Resolve(IReadOnlyList<Type> types)
     {
-        var distinctNames = types
+        var nameGroups = types
             .GroupBy(GetBaseName)
             .ToList();
 
-        foreach (var group in distinctNames)
+        foreach (var group in nameGroups)
         {
             if (group.Count() == 1)
                 _resolvedNames[group.First()] = GetBaseName(group.First());
